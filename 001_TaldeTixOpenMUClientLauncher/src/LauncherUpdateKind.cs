@@ -1,0 +1,9 @@
+namespace TaldeTix.OpenMU.ClientLauncher;
+
+public enum LauncherUpdateKind
+{
+    UpToDate,
+    Ready,
+    Failed,
+    Unavailable
+}
