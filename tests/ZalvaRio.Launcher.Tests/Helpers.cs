@@ -7,6 +7,9 @@ namespace ZalvaRio.Launcher.Tests;
 
 internal static class Helpers
 {
+    /// <summary>The launcher's exe as manifests and plans name it.</summary>
+    public const string Exe = "ZalvaRio-Online-Launcher.exe";
+
     public static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "zr-test-" + Guid.NewGuid().ToString("N")[..8]);

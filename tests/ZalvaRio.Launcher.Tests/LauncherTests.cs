@@ -14,7 +14,6 @@ namespace ZalvaRio.Launcher.Tests;
 /// </summary>
 public class LauncherTests : IDisposable
 {
-    private const string Exe = "ZalvaRio-Online-Launcher.exe";
     private readonly string _root = TempDir();
     private readonly string _dataDir;
 

@@ -7,7 +7,6 @@ namespace ZalvaRio.Launcher.Tests;
 /// <summary>Runs the built Updater as LauncherUpdateService.StartUpdater does, on temp folders.</summary>
 public class UpdaterTests : IDisposable
 {
-    private const string Exe = "ZalvaRio-Online-Launcher.exe";
     private static readonly string UpdaterExe = Path.Combine(AppContext.BaseDirectory, "Updater", "ZalvaRio.Updater.exe");
 
     private readonly string _root = TempDir();
