@@ -265,11 +265,12 @@ internal static class Program
             try
             {
                 // A target identical to its backup was never overwritten, e.g. after a failure
-                // before the move, so it is left alone.
+                // before the move, so it is left alone and only its side file is removed.
                 if (backup is not null && File.Exists(target) && File.Exists(backup) &&
                     new FileInfo(target).Length == new FileInfo(backup).Length &&
                     Sha256Of(target) == Sha256Of(backup))
                 {
+                    if (File.Exists(target + ".vmu-new")) File.Delete(target + ".vmu-new");
                     continue;
                 }
 
