@@ -134,7 +134,7 @@ public class UpdatePathsTests
     {
         foreach (var rel in new[] { "launcher.config.json", "LAUNCHER.CONFIG.bak", "x.WebView2/cache/f", "sub/a.patchtmp" })
             Assert.True(UpdatePaths.IsProtected(rel), rel);
-        foreach (var rel in new[] { "ZalvaRio-Online-Launcher.exe", "data/launcher.dll", "my.config.json" })
+        foreach (var rel in new[] { Exe, "data/launcher.dll", "my.config.json" })
             Assert.False(UpdatePaths.IsProtected(rel), rel);
     }
 
